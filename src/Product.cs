@@ -4,6 +4,63 @@ using System.Collections.Generic;
 namespace BelvoRia
 {
     /// <summary>
+    /// Folder where an ItemToDelete is looked for: the product's source or destination folder.
+    /// </summary>
+    public enum Local
+    {
+        origem,
+        destino
+    }
+
+    /// <summary>
+    /// Kinds of batch a product can process, read from "processarArquivos".
+    /// </summary>
+    public enum FiltroArqs
+    {
+        zip,
+        detr
+    }
+
+    /// <summary>
+    /// One kind of batch searched for in the source folder, as "*." plus fileExtension.
+    /// </summary>
+    public class FileFilter
+    {
+        public readonly string fileExtension;
+
+        public FileFilter(FiltroArqs filtro)
+        {
+            fileExtension = filtro.ToString();
+        }
+    }
+
+    /// <summary>
+    /// Pairs an extraction order with a file extension, read from "ordemExtracao";
+    /// both values are fixed at construction.
+    /// </summary>
+    public class ExtractionElement
+    {
+        private int order;
+        private string fileExtension;
+
+        public int Order
+        {
+            get { return order; }
+        }
+
+        public string FileExtension
+        {
+            get { return fileExtension; }
+        }
+
+        public ExtractionElement(int order, string fileExtension)
+        {
+            this.order = order;
+            this.fileExtension = fileExtension;
+        }
+    }
+
+    /// <summary>
     /// Pairs a folder (Local) with a file extension, collected per product through addItemToDelete;
     /// both values are fixed at construction.
     /// </summary>

@@ -564,9 +564,9 @@ namespace BelvoRia
 
                 if (produto.BCreateDir)
                 {
-                    // Every "zip" in the name is removed, not only the extension. For example,
-                    // "a.zip" gives a folder "a.", and "zipdata.zip" gives "data.".
-                    sPathDestinoUnzip = Path.Combine(sPathDestino, fInfoDetr.Name.Replace("zip", string.Empty)); // Cria caminho dir
+                    // Only the ".zip" extension is removed, as for a plain zip. For example,
+                    // "a.zip" gives a folder "a", and "zipdata.zip" gives "zipdata".
+                    sPathDestinoUnzip = Path.Combine(sPathDestino, fInfoDetr.Name.Replace(".zip", string.Empty)); // Cria caminho dir
                     try
                     {
                         Directory.CreateDirectory(sPathDestinoUnzip); // Cria destino + nomezip s/ "zip"
