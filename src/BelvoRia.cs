@@ -356,8 +356,8 @@ namespace BelvoRia
         }
 
         /// <summary>
-        /// On an error it calls itself again, and a product already in dctThreads makes Add throw
-        /// again on the next attempt.
+        /// On an error it calls itself again; a product whose name is already in dctThreads is
+        /// skipped, so neither that attempt nor a repeated name starts a second thread for it.
         /// </summary>
         private void process()
         {
@@ -371,6 +371,11 @@ namespace BelvoRia
                 Thread t;
                 foreach (Product currentProduct in products)
                 {
+                    if (dctThreads.ContainsKey(currentProduct.Name))
+                    {
+                        logger.Error("(" + currentProduct.Name + ") Já existe uma thread de processamento para este produto; ele não será iniciado novamente.");
+                        continue;
+                    }
                     t = new Thread(processProduct);
                     dctThreads.Add(currentProduct.Name, t);
                     t.Start(currentProduct);
@@ -642,7 +647,7 @@ namespace BelvoRia
 
                         try
                         {
-                            if (Directory.Exists(Path.Combine(produto.DestinationPath, fInfo.Name.Replace(".zip", string.Empty))))
+                            if (produto.BCreateDir && Directory.Exists(Path.Combine(produto.DestinationPath, fInfo.Name.Replace(".zip", string.Empty))))
 
                             {
                                 Directory.Delete(Path.Combine(produto.DestinationPath, fInfo.Name.Replace(".zip", string.Empty)), true);

@@ -134,7 +134,7 @@ namespace BelvoRia
 
                     #region Caminho de arquivos zip vazios do produto - OPCIONAL
                     /// Caminho de arquivos zip vazios do produto - OPCIONAL
-                    string pathzipvazio = !string.IsNullOrEmpty(produto["ArquivoRetorno"].Attributes["path"].Value) ? produto["ArquivoRetorno"].Attributes["path"].Value : "";
+                    string pathzipvazio = produto["ArquivoRetorno"] != null && !string.IsNullOrEmpty(produto["ArquivoRetorno"].Attributes["path"].Value) ? produto["ArquivoRetorno"].Attributes["path"].Value : "";
                     try
                     {
                         if (!string.IsNullOrEmpty(pathzipvazio))
@@ -632,9 +632,9 @@ namespace BelvoRia
 
                     if (produto.BValidaExtracao)
                     {
-                        // Only directory entries are counted, not nesting depth. Any positive
-                        // QtdeNiveisDir allows directories of any depth.
-                        int iNiveisDir = zip.Entries.Where(p => p.IsDirectory).Count();
+                        // Directory entries and entries under a folder are counted, not nesting
+                        // depth. Any positive QtdeNiveisDir allows directories of any depth.
+                        int iNiveisDir = zip.Entries.Where(p => p.IsDirectory || p.FileName.Contains("/")).Count();
                         //Valida quantidade de diretórios dentro do zip
                         if (iNiveisDir > 0 && produto.QtdeNiveisDir == 0)
                         {
@@ -1117,8 +1117,8 @@ namespace BelvoRia
         {
             // The input looks like "2016-11(nov)-01". Characters 13–14 are the day, 5–6 the month
             // and 0–3 the year, which gives "01/11/2016". This only works with a three-character
-            // month abbreviation between the parentheses.
-            string sDataFormatada = sData.Substring(13, 2) + "/" + sData.Substring(5, 2) + "/" + sData.Substring(0, 4);
+            // month abbreviation between the parentheses; a shorter name is left to fail the parse.
+            string sDataFormatada = sData.Length < 15 ? string.Empty : sData.Substring(13, 2) + "/" + sData.Substring(5, 2) + "/" + sData.Substring(0, 4);
             DateTime data;
 
             DateTimeFormatInfo myDTFI = new DateTimeFormatInfo();

@@ -104,6 +104,7 @@ namespace BelvoRia.Tests
         [Theory]
         [InlineData(1)]
         [InlineData(0, "dir/", "dir/a.txt")]
+        [InlineData(0, "dir/a.txt")]
         [InlineData(1, "a.txt", "../x.txt")]
         public void BadZipIsRejectedWithItsRetMarkerAndNothingExtracted(int diretorios, params string[] entradas)
         {
@@ -118,6 +119,25 @@ namespace BelvoRia.Tests
                 Assert.True(File.Exists(produto.ArquivoRetorno + "01_ruim.ret"));
                 Assert.False(File.Exists(zip.FullName));
                 Assert.Empty(Directory.GetFileSystemEntries(produto.DestinationPath));
+            }
+        }
+
+        [Fact]
+        public void RejectedZipWithoutItsOwnFolderLeavesTheDestinationFolderOfItsName()
+        {
+            using (Lotes lotes = new Lotes())
+            {
+                Product produto = lotes.Product();
+                produto.BCreateDir = false;
+                string anterior = Path.Combine(produto.DestinationPath, "ruim", "a.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(anterior));
+                File.WriteAllText(anterior, "a.txt");
+                FileInfo zip = lotes.Zip("ruim.zip");
+
+                BelvoRia.descompactaArquivos(zip, produto, TimeSpan.Zero);
+
+                Assert.True(File.Exists(Path.Combine(produto.RejectedPath, "ruim.zip")));
+                Assert.True(File.Exists(anterior));
             }
         }
 

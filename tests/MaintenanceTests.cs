@@ -45,12 +45,15 @@ namespace BelvoRia.Tests
                     Directory.CreateDirectory(dia);
                     File.WriteAllText(Path.Combine(dia, "lote_bkp.zip"), string.Empty);
                 }
+                string outra = Path.Combine(produto.SPathBkp, "outra");
+                Directory.CreateDirectory(outra);
 
                 Utils.cleanUpBkp(produto.Name, DateTime.Now.Date.AddDays(-3), produto.SPathBkp);
 
                 Assert.False(Directory.Exists(dias[0]));
                 Assert.True(Directory.Exists(dias[1]));
                 Assert.True(Directory.Exists(dias[2]));
+                Assert.True(Directory.Exists(outra));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BelvoRia.Tests
@@ -25,6 +26,9 @@ namespace BelvoRia.Tests
                 Assert.Equal(new[] { "origem tmp", "destino log" }, produto.ItensToDelete.Select(i => i.Local + " " + i.FileExtension));
                 Assert.Equal(new[] { "zip", "detr" }, produto.LstFileFilters.Select(f => f.fileExtension));
                 Assert.All(new[] { "origem", "destino", "rejeitados", "retorno", "backup" }, pasta => Assert.True(Directory.Exists(lotes.Dir(pasta))));
+
+                File.WriteAllText(lotes.Dir("produtos.xml"), Regex.Replace(lotes.Xml(), "<ArquivoRetorno [^>]*>", string.Empty));
+                Assert.Equal(string.Empty, Utils.readXmlConfiguration(lotes.Dir("produtos.xml"))[0].ArquivoRetorno);
             }
         }
 

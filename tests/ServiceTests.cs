@@ -25,13 +25,17 @@ namespace BelvoRia.Tests
             }
         }
 
-        [Fact]
-        public void StartedServiceUnpacksAZipAndStopEndsTheProductThread()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void StartedServiceUnpacksAZipAndStopEndsTheProductThread(int vezesNoXml)
         {
             using (Lotes lotes = new Lotes())
             {
                 Directory.CreateDirectory(lotes.Dir("origem"));
-                File.WriteAllText(ConfigurationManager.AppSettings["xmlPath"], lotes.Xml());
+                string xml = lotes.Xml();
+                string produto = xml.Substring(xml.IndexOf("<produto "), xml.IndexOf("</produtos>") - xml.IndexOf("<produto "));
+                File.WriteAllText(ConfigurationManager.AppSettings["xmlPath"], xml.Replace(produto, string.Concat(Enumerable.Repeat(produto, vezesNoXml))));
                 lotes.Zip("lote.zip", "a.txt");
                 string extraido = Path.Combine(lotes.Dir("destino"), "lote", "a.txt");
 
