@@ -34,7 +34,8 @@ namespace BelvoRia.Tests
             {
                 Directory.CreateDirectory(lotes.Dir("origem"));
                 string xml = lotes.Xml();
-                string produto = xml.Substring(xml.IndexOf("<produto "), xml.IndexOf("</produtos>") - xml.IndexOf("<produto "));
+                int inicio = xml.IndexOf("<produto ");
+                string produto = xml.Substring(inicio, xml.IndexOf("</produtos>") - inicio);
                 File.WriteAllText(ConfigurationManager.AppSettings["xmlPath"], xml.Replace(produto, string.Concat(Enumerable.Repeat(produto, vezesNoXml))));
                 lotes.Zip("lote.zip", "a.txt");
                 string extraido = Path.Combine(lotes.Dir("destino"), "lote", "a.txt");
