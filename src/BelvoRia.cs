@@ -89,7 +89,7 @@ namespace BelvoRia
 
                 // These properties must be set before XmlConfigurator.Configure so the log4net
                 // configuration can use them in the log file path.
-                log4net.ThreadContext.Properties["LogFileName"] = Assembly.GetExecutingAssembly().GetName().Name;
+                log4net.ThreadContext.Properties["LogFileName"] = name;
                 log4net.ThreadContext.Properties["MainLogPath"] = logPath;
 
                 XmlConfigurator.Configure();
@@ -152,9 +152,9 @@ namespace BelvoRia
 
         private void timerVerif()
         {
-            // A period of -1 ms makes the timer fire only once; the callback schedules the next
+            // An infinite period makes the timer fire only once; the callback schedules the next
             // run itself.
-            timer = new System.Threading.Timer(new TimerCallback(onElapsedTime), null, TempoEsperaVerif, new TimeSpan(0, 0, 0, 0, -1));
+            timer = new System.Threading.Timer(new TimerCallback(onElapsedTime), null, TempoEsperaVerif, Timeout.InfiniteTimeSpan);
         }
 
         /// <summary>
@@ -422,7 +422,7 @@ namespace BelvoRia
                             {
                                 var di = new DirectoryInfo(product.SourcePath);
                                 var resFiles = di.GetFiles("*." + fFilter.fileExtension);
-                                allFiles.AddRange(resFiles.ToList<FileInfo>());                                
+                                allFiles.AddRange(resFiles);                                
                             }
 
                             if (allFiles.Count > 0)
@@ -471,7 +471,7 @@ namespace BelvoRia
                         }
                         else
                         {
-                            System.Threading.Thread.Sleep(new TimeSpan(0, 0, 5)); ;
+                            System.Threading.Thread.Sleep(new TimeSpan(0, 0, 5));
                         }
                         Utils.deleteRejectedFiles(product);
                     }
