@@ -555,7 +555,7 @@ namespace BelvoRia
             // The .detr name is swapped for .zip here, so the extraction folder, the .ret marker
             // and the .ack file below are all named after the .zip form. For example, "a.detr"
             // becomes "a.zip".
-            FileInfo fInfoDetr = new FileInfo(fInfo.FullName.Replace(".detr",".zip"));
+            FileInfo fInfoZip = new FileInfo(fInfo.FullName.Replace(".detr",".zip"));
 
             try
             {
@@ -566,7 +566,7 @@ namespace BelvoRia
                 {
                     // Only the ".zip" extension is removed, as for a plain zip. For example,
                     // "a.zip" gives a folder "a", and "zipdata.zip" gives "zipdata".
-                    sPathDestinoUnzip = Path.Combine(sPathDestino, fInfoDetr.Name.Replace(".zip", string.Empty)); // Cria caminho dir
+                    sPathDestinoUnzip = Path.Combine(sPathDestino, fInfoZip.Name.Replace(".zip", string.Empty)); // Cria caminho dir
                     try
                     {
                         Directory.CreateDirectory(sPathDestinoUnzip); // Cria destino + nomezip s/ "zip"
@@ -585,15 +585,15 @@ namespace BelvoRia
                 }
 
                 // From here on, unzipFileIonicDict owns stmArq and closes it in its finally block.
-                Utils.unzipFileIonicDict(stmArq, fInfoDetr, sPathDestinoUnzip, produto, idThread); //07-11-2017
+                Utils.unzipFileIonicDict(stmArq, fInfoZip, sPathDestinoUnzip, produto, idThread); //07-11-2017
 
-                logger.Info("(" + produto.Name + ") Arquivo " + fInfoDetr.Name + " descompactado. Thread ID: " + Thread.CurrentThread.ManagedThreadId);
+                logger.Info("(" + produto.Name + ") Arquivo " + fInfoZip.Name + " descompactado. Thread ID: " + Thread.CurrentThread.ManagedThreadId);
             }
             catch (Exception e)
             {
                 // Every failure from the unzip step arrives here wrapped once more, with the full
                 // .zip path in the message.
-                throw new Exception("Erro arquivo '"+ fInfoDetr.FullName + "' - Unzip Descripto: " + e.Message);
+                throw new Exception("Erro arquivo '"+ fInfoZip.FullName + "' - Unzip Descripto: " + e.Message);
             }
         }
 
