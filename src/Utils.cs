@@ -898,7 +898,7 @@ namespace BelvoRia
         internal static bool copyToBkp(string sFile, string sPathBkp, string nomeProduto)
         {
             string sPathBkpDay = string.Empty;
-            string sFileName = string.Empty;
+            string sFileNameWithPath = string.Empty;
 
             if (!string.IsNullOrEmpty(sFile)) //Se o nome do arquivo não estiver vazio ou nulo
             {
@@ -911,7 +911,7 @@ namespace BelvoRia
                     sPathBkpDay = Path.Combine(sPathBkp, System.DateTime.Now.ToString("yyyy-MM(MMM)-dd"));
                     // The name changes, for example "a.zip" to "a_bkp.zip". An earlier copy with
                     // the same name on the same day is overwritten.
-                    sFileName = Path.Combine(sPathBkpDay, file.Name.Replace(".zip","_bkp.zip"));
+                    sFileNameWithPath = Path.Combine(sPathBkpDay, file.Name.Replace(".zip","_bkp.zip"));
 
                     try
                     {
@@ -921,8 +921,8 @@ namespace BelvoRia
                         }
 
                         //Copia o arquivo para o diretorio de backup.
-                        File.Copy(file.FullName, sFileName, true);
-                        logger.Debug("(" + nomeProduto + ") Arquivo " + sFileName + " copiado para o diretório de Backup.");
+                        File.Copy(file.FullName, sFileNameWithPath, true);
+                        logger.Debug("(" + nomeProduto + ") Arquivo " + sFileNameWithPath + " copiado para o diretório de Backup.");
 
                         // A false return means the caller must not process the file.
                         return true;
@@ -955,7 +955,7 @@ namespace BelvoRia
         /// <param name="produto">Produto que está sendo processado</param>
         internal static void moveToRejectedFolder(string sourceFilePath, string rejectedPath, string nomeProduto){
             FileInfo file = null;
-            string sFileNameWithPath = string.Empty;
+            string sFileName = string.Empty;
             string sDestFile = string.Empty;
             try
             {
@@ -964,8 +964,8 @@ namespace BelvoRia
                     if (File.Exists(sourceFilePath))
                     {
                         file = new FileInfo(sourceFilePath);
-                        sFileNameWithPath = file.Name;
-                        sDestFile = Path.Combine(rejectedPath, sFileNameWithPath);                       
+                        sFileName = file.Name;
+                        sDestFile = Path.Combine(rejectedPath, sFileName);                       
 
                         // A file of the same name already in the rejected folder is deleted first,
                         // because File.Move will not overwrite.
@@ -975,7 +975,7 @@ namespace BelvoRia
                         }
 
                         File.Move(sourceFilePath, sDestFile);
-                        logger.Info("(" + nomeProduto + ") Arquivo '" + sFileNameWithPath + "' movido para o diretório '" + rejectedPath + "' com sucesso.");
+                        logger.Info("(" + nomeProduto + ") Arquivo '" + sFileName + "' movido para o diretório '" + rejectedPath + "' com sucesso.");
                     }
                 }
             }
@@ -983,7 +983,7 @@ namespace BelvoRia
             {
                 // Move failures are logged and not thrown, so the source file may remain in the
                 // origin folder.
-                logger.Error("(" + nomeProduto + ") Não foi possível mover o arquivo '" + sFileNameWithPath + "' para o diretório '" + rejectedPath + "': " + e.Message);
+                logger.Error("(" + nomeProduto + ") Não foi possível mover o arquivo '" + sFileName + "' para o diretório '" + rejectedPath + "': " + e.Message);
             }
         }
 
