@@ -469,7 +469,7 @@ namespace BelvoRia
                     try
                     {
                         XmlNodeList itensFilter = produto["processarArquivos"].ChildNodes;
-                        string iLog = "(" + p.Name + ") Tipos de arquivos a serem processados (";
+                        string sLog = "(" + p.Name + ") Tipos de arquivos a serem processados (";
 
                         foreach (XmlNode itemFilter in itensFilter)
                         {
@@ -478,10 +478,10 @@ namespace BelvoRia
                             // Any other value is recorded as an error.
                             FiltroArqs fileIn = (FiltroArqs)Enum.Parse(typeof(FiltroArqs), sFileIn);
                             p.addFileFilter(new FileFilter(fileIn));
-                            iLog = iLog + sFileIn + " ";
+                            sLog = sLog + sFileIn + " ";
                         }
-                        iLog = iLog.Trim() + ")";
-                        logger.Info(iLog);
+                        sLog = sLog.Trim() + ")";
+                        logger.Info(sLog);
                     }
                     catch (Exception exc)
                     {
@@ -806,28 +806,28 @@ namespace BelvoRia
         internal static void deleteRejectedFiles(Product produto)
         {
             logger.Info("(" + produto.Name + ") Início da deleção por tipo de arquivos.");
-            foreach (ItemToDelete itempToDel in produto.ItensToDelete)
+            foreach (ItemToDelete itemToDel in produto.ItensToDelete)
             {
-                string pathApagar = itempToDel.Local == Local.origem ? produto.SourcePath : produto.DestinationPath;
-                DirectoryInfo destinationDir = new DirectoryInfo(pathApagar);
-                logger.Debug("(" + produto.Name + ") Iniciando deleção de arquivos " + itempToDel.FileExtension);
+                string pathApagar = itemToDel.Local == Local.origem ? produto.SourcePath : produto.DestinationPath;
+                DirectoryInfo dirApagar = new DirectoryInfo(pathApagar);
+                logger.Debug("(" + produto.Name + ") Iniciando deleção de arquivos " + itemToDel.FileExtension);
 
                 // The pattern is "*." plus the configured extension, searched only at the top
                 // level of the origin or destination folder. Files inside subfolders are not
                 // deleted.
-                FileInfo[] filesToDel = destinationDir.GetFiles("*." + itempToDel.FileExtension);
+                FileInfo[] filesToDel = dirApagar.GetFiles("*." + itemToDel.FileExtension);
 
                 if (filesToDel.Length > 0)
                 {
-                    logger.Debug("(" + produto.Name + ") " + filesToDel.Length + " arquivo(s) "+itempToDel.FileExtension+" encontrado(s).");
+                    logger.Debug("(" + produto.Name + ") " + filesToDel.Length + " arquivo(s) "+itemToDel.FileExtension+" encontrado(s).");
                 }
 
-                foreach (FileInfo extractedFile in filesToDel)
+                foreach (FileInfo fileToDel in filesToDel)
                 {
                     try
                     {
-                        extractedFile.Delete();
-                        logger.Debug("(" + produto.Name + ") Arquivo "+extractedFile.FullName+" deletado.");
+                        fileToDel.Delete();
+                        logger.Debug("(" + produto.Name + ") Arquivo "+fileToDel.FullName+" deletado.");
                         // There is a short pause between deletes. A failed delete is logged and
                         // the loop moves on to the next file.
                         System.Threading.Thread.Sleep(10);
@@ -835,11 +835,11 @@ namespace BelvoRia
                     catch (Exception exc)
                     {
                         logger.Error("(" + produto.Name + ") Erro ao apagar arquivo marcado como rejeitado para o produto.");
-                        logger.Error("(" + produto.Name + ") Nome arquivo: " + extractedFile.FullName);
+                        logger.Error("(" + produto.Name + ") Nome arquivo: " + fileToDel.FullName);
                         logger.Error("(" + produto.Name + ") Msg de Erro: " + exc.Message);
                     }
                 }
-                logger.Debug("(" + produto.Name + ") Fim da deleção de arquivos do tipo " + itempToDel.FileExtension);
+                logger.Debug("(" + produto.Name + ") Fim da deleção de arquivos do tipo " + itemToDel.FileExtension);
             }
             logger.Info("(" + produto.Name + ") Fim da deleção por tipo de arquivos.");
         }       
